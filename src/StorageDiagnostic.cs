@@ -260,7 +260,7 @@ namespace Torritix.TechHub.Plugins
             var (testName, testKey) = GetTestName(diagnosticType);
             var progressData = new ProgressUpdate
             {
-                OverallProgress = 0,
+                OverallProgress = lastOverallProgressReported,
                 Progress = 0,
                 StartTime = Timestamp.FromDateTimeOffset(DateTimeOffset.UtcNow),
                 TestName = testName,
@@ -282,6 +282,7 @@ namespace Torritix.TechHub.Plugins
                 {
                     _log.Debug($"{nameof(StorageDiagnostic)}: Starting execution of {nameof(RunStorageTestAsync)}: {percentComplete}% done");
 
+                    int counter = 0;
                     RunTestCallback callback = cbd =>
                     {
                         progressData.Progress = cbd.PercentageComplete;
@@ -290,14 +291,13 @@ namespace Torritix.TechHub.Plugins
                         if (progressData.Progress != 100 && _numStorageSubTests > 0)
                         {
                             //we can calculate the overall progress, knowing the number of subtests
-                            progressData.OverallProgress = lastOverallProgressReported + (progressData.Progress / _numStorageSubTests);
+                            progressData.OverallProgress = lastOverallProgressReported + ((counter - 1) * 100 + progressData.Progress) / (_numStorageSubTests * totalDeviceCount);
                         }
                         progress?.Report(progressData.Clone());
                         _log.Debug($"{nameof(StorageDiagnostic)}: Completed execution of {nameof(RunStorageTestAsync)}: {progressData.OverallProgress}% done");
                     };
 
                     var diagItemId = _mapper?.GetItemIdMappedValue(itemId);
-                    int counter = 0;
 
                     var diagnosticInfoList = StorageWrapper.GetDiagnostics(testName, COMMODITY_TYPE.STORAGE, diagItemId);
                     _numStorageSubTests = diagnosticInfoList.Count;
