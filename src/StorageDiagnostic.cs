@@ -314,9 +314,9 @@ namespace Torritix.TechHub.Plugins
 
                         foreach (var subTestInfo in arguments.SubTests)
                         {
-                            if (!diagnosticInfoList.Any(s => s.DiagTestKey == subTestInfo.Key))
+                            if (!diagnosticInfoList.Any(s => string.Equals(s.DiagTestKey, subTestInfo.Key, StringComparison.OrdinalIgnoreCase)))
                             {
-                                var notApplicableDiagInfos = nonSupportedDiagInfos.Where(s => s.DiagTestKey == subTestInfo.Key);
+                                var notApplicableDiagInfos = nonSupportedDiagInfos.Where(s => string.Equals(s.DiagTestKey, subTestInfo.Key, StringComparison.OrdinalIgnoreCase));
                                 resultKeysList.Add(GetMappedResultKey(ResultType.Skipped));
                                 if (!notApplicableDiagInfos.Any())
                                 {

@@ -92,13 +92,14 @@ namespace Torritix.TechHub.Plugins.Tests
         public async Task SubTestFilterRunsOnlyTheNamedSubTestsAndReportsTheOthersAsNotSupported()
         {
             var progress = new ProgressRecorder();
-            List<SubTestInfo> subTests = [new() { Key = "idiag.storage.test.raidhealth" }, new() { Key = "idiag.storage.test.shortdst" }, new() { Key = "idiag.unknown" }];
+            List<SubTestInfo> subTests = [new() { Key = "IDIAG.storage.test.raidhealth" }, new() { Key = "Idiag.Storage.Test.ShortDst" }, new() { Key = "idiag.unknown" }];
 
             var results = await RunAsync(CreatePlugin(), (int)StorageDiagnosticType.STORAGE_DIAGNOSTIC_TYPE__SHORT_DST_TEST, ["Disk_RAID2"], progress, subTests);
 
             Assert.Equal(["idiag.storage.test.raidhealth"], progress.Updates.Where(update => update.Result == ResultType.Failed).Select(update => update.TestKey).Distinct());
             Assert.Contains(progress.Updates, update => update.TestKey == "idiag.storage.test.shortdst" && update.ErrorCodeDescription == "Drive is configured in RAID mode");
             Assert.Contains(progress.Updates, update => update.TestKey == "idiag.unknown" && update.Result == ResultType.Skipped);
+            Assert.Equal(2, progress.Updates.Count(update => update.Result == ResultType.Skipped));
             Assert.Equal("idiag.result.failed", Assert.Single(results).Data.OverallResult.ResultString);
         }
 
