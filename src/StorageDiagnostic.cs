@@ -82,14 +82,12 @@ namespace Torritix.TechHub.Plugins
 
             private Dictionary<string, string> CreateItemIdMap()
             {
-                var ufsMap = _wrapperHelper.GetValidItemIds()
+                return _wrapperHelper.GetValidItemIds()
                     .Distinct()
                     .ToDictionary(
                         itemId => itemId.Contains("-UFS") ? "Disk_" + itemId[..itemId.IndexOf("-UFS", StringComparison.OrdinalIgnoreCase)] : "Disk_" + itemId,
                         itemId => itemId
                     );
-
-                return ufsMap;
             }
 
             public static string GetUfsMappedItemId(string itemId)
@@ -221,25 +219,16 @@ namespace Torritix.TechHub.Plugins
 
         private List<DIAGNOSTIC_INFO> GetStorageSubtestDiagnosticsCompleteList()
         {
-            try
-            {
-                List<DIAGNOSTIC_INFO> diagInfos = [
-                    new DIAGNOSTIC_INFO("Short DST Test", "D0401", 0, "Storage_ShortDST_D0401", false, "idiag.storage.test.shortdst"),
-                    new DIAGNOSTIC_INFO("SMART Wear level Test", "D0402", 2, "Storage_SmartWearLevel_D0402", false, "idiag.storage.test.smartwear"),
-                    new DIAGNOSTIC_INFO("WMI SMART Status Test", "D0403", 3, "Storage_WMISmartStatus_D0403", false, "idiag.storage.test.smartstatus"),
-                    new DIAGNOSTIC_INFO("Long DST Test", "D0407", 1, "Storage_LongDST_D0407", false, "idiag.storage.test.longdst"),
-                    new DIAGNOSTIC_INFO("Storage Device Node Status Test", "D0404", 6, "Storage_DeviceNodeStatusCheck_D0404", false, "idiag.storage.test.raidnodestatus"),
-                    new DIAGNOSTIC_INFO("RAID Volume Health Check Test", "D0405", 5, "Storage_RAIDVolumeHealthCheck_D0405", false, "idiag.storage.test.raidhealth"),
-                    new DIAGNOSTIC_INFO("Storage Controller PCI Status Test", "D0406", 4, "Storage_ControllerPCIStatus_D0406", false, "idiag.storage.test.raidcontrollerpci"),
-                    new DIAGNOSTIC_INFO("UFS Self Test", "D0421", 7, "Storage_UfsSelfTest_D0421", false, "idiag.storage.ufsselftest.test")
-                ];
-
-                return diagInfos;
-            }
-            catch
-            {
-                throw;
-            }
+            return [
+                new DIAGNOSTIC_INFO("Short DST Test", "D0401", 0, "Storage_ShortDST_D0401", false, "idiag.storage.test.shortdst"),
+                new DIAGNOSTIC_INFO("SMART Wear level Test", "D0402", 2, "Storage_SmartWearLevel_D0402", false, "idiag.storage.test.smartwear"),
+                new DIAGNOSTIC_INFO("WMI SMART Status Test", "D0403", 3, "Storage_WMISmartStatus_D0403", false, "idiag.storage.test.smartstatus"),
+                new DIAGNOSTIC_INFO("Long DST Test", "D0407", 1, "Storage_LongDST_D0407", false, "idiag.storage.test.longdst"),
+                new DIAGNOSTIC_INFO("Storage Device Node Status Test", "D0404", 6, "Storage_DeviceNodeStatusCheck_D0404", false, "idiag.storage.test.raidnodestatus"),
+                new DIAGNOSTIC_INFO("RAID Volume Health Check Test", "D0405", 5, "Storage_RAIDVolumeHealthCheck_D0405", false, "idiag.storage.test.raidhealth"),
+                new DIAGNOSTIC_INFO("Storage Controller PCI Status Test", "D0406", 4, "Storage_ControllerPCIStatus_D0406", false, "idiag.storage.test.raidcontrollerpci"),
+                new DIAGNOSTIC_INFO("UFS Self Test", "D0421", 7, "Storage_UfsSelfTest_D0421", false, "idiag.storage.ufsselftest.test")
+            ];
         }
 
         private async Task<StorageDiagnosticResult> RunStorageTestAsync(StorageDiagnosticArguments arguments, string itemId, IProgress<ProgressUpdate>? progress, int deviceIndex, int totalDeviceCount, CancellationToken cancellationToken)
@@ -320,8 +309,7 @@ namespace Torritix.TechHub.Plugins
                                 resultKeysList.Add(GetMappedResultKey(ResultType.Skipped));
                                 if (!notApplicableDiagInfos.Any())
                                 {
-                                    var reason = "NotSupported";
-                                    SendNotSupportedProgressUpdate(progress, "NotApplicable", subTestInfo.Key, reason, "NotApplicable");
+                                    SendNotSupportedProgressUpdate(progress, "NotApplicable", subTestInfo.Key, "NotSupported", "NotApplicable");
                                 }
                                 else
                                 {
@@ -353,11 +341,9 @@ namespace Torritix.TechHub.Plugins
                         progressData.Duration = null;
                         progress?.Report(progressData.Clone());
 
-                        Tuple<string, string, List<string>>? item;
-
                         if (!cancellationToken.IsCancellationRequested)
                         {
-                            item = StorageWrapper.RunSubTest(diagnosticInfo.SubTestId, diagItemId, callback);
+                            var item = StorageWrapper.RunSubTest(diagnosticInfo.SubTestId, diagItemId, callback);
                             progressData.Result = GetMappedResultType(item.Item1);
                         }
                         else
