@@ -358,7 +358,7 @@ namespace Torritix.TechHub.Plugins
                         progressData.StatusCode = diagnosticInfo.DiagId;
                         progressData.Progress = 100;
 
-                        progressData.OverallProgress = lastOverallProgressReported + (int)((double)counter / ((double)diagnosticInfoList.Count * (double)totalDeviceCount) * 100);
+                        progressData.OverallProgress = lastOverallProgressReported + (int)((double)counter / (diagnosticInfoList.Count * totalDeviceCount) * 100);
 
                         if (counter == diagnosticInfoList.Count)
                         {
@@ -390,7 +390,7 @@ namespace Torritix.TechHub.Plugins
                         progressData.IsDiagnosticCompleted = true;
                         progress?.Report(progressData.Clone());
                     }
-                    if ((resultKeysList.Count != 0 && !_hasExceptionOccured))
+                    if (resultKeysList.Count != 0 && !_hasExceptionOccured)
                     {
                         (result.OverallResult.ResultString, result.OverallResult.Result) = EvaluateOverallResult(resultKeysList);
                     }
