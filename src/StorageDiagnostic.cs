@@ -272,11 +272,11 @@ namespace Torritix.TechHub.Plugins
                     _log.Debug($"{nameof(StorageDiagnostic)}: Starting execution of {nameof(RunStorageTestAsync)}: {percentComplete}% done");
 
                     int counter = 0;
-                    RunTestCallback callback = cbd =>
+                    RunTestCallback callback = callbackData =>
                     {
-                        progressData.Progress = cbd.PercentageComplete;
-                        progressData.StatusCode = cbd.ErrorCode;
-                        progressData.ErrorCodeDescription = cbd.ErrorCodeDesc;
+                        progressData.Progress = callbackData.PercentageComplete;
+                        progressData.StatusCode = callbackData.ErrorCode;
+                        progressData.ErrorCodeDescription = callbackData.ErrorCodeDesc;
                         if (progressData.Progress != 100 && _numStorageSubTests > 0)
                         {
                             //we can calculate the overall progress, knowing the number of subtests
@@ -299,13 +299,13 @@ namespace Torritix.TechHub.Plugins
                         _log.Info($"Applied filter on the SubTests. Supported SubTests count = {_numStorageSubTests}");
 
 
-                        var nonSupportedDiagInfos = this.GetStorageSubtestDiagnosticsCompleteList();
+                        var completeDiagInfos = this.GetStorageSubtestDiagnosticsCompleteList();
 
                         foreach (var subTestInfo in arguments.SubTests)
                         {
                             if (!diagnosticInfoList.Any(s => string.Equals(s.DiagTestKey, subTestInfo.Key, StringComparison.OrdinalIgnoreCase)))
                             {
-                                var notApplicableDiagInfos = nonSupportedDiagInfos.Where(s => string.Equals(s.DiagTestKey, subTestInfo.Key, StringComparison.OrdinalIgnoreCase));
+                                var notApplicableDiagInfos = completeDiagInfos.Where(s => string.Equals(s.DiagTestKey, subTestInfo.Key, StringComparison.OrdinalIgnoreCase));
                                 resultKeysList.Add(GetMappedResultKey(ResultType.Skipped));
                                 if (!notApplicableDiagInfos.Any())
                                 {
